@@ -160,23 +160,23 @@ namespace EAT.Business.Batch
 
                             if (msg == null)
                             {
-                                siteEntity.WebtrendsLoadJs = CommonScripts == null ? "" : CommonScripts.Replace(ReferenceUrl, url);
+                                siteEntity.CysarexLoadJs = CommonScripts == null ? "" : CommonScripts.Replace(ReferenceUrl, url);
 
                                 if (!TrackEnabled)
                                 {
                                     site.UpdateStatus(EATConstants.Step_Config_ValidCustomAction, null);
 
-                                    msg = SPService.UninstallWebtrends(siteEntity);
+                                    msg = SPService.UninstallCysarex(siteEntity);
                                     site.UpdateStatus(msg);
 
                                     if (msg == null)
                                     {
-                                        msg = SPService.UninstallWebtrendsCustomAction(siteEntity); ;
+                                        msg = SPService.UninstallCysarexCustomAction(siteEntity); ;
                                         site.UpdateStatus(msg);
 
                                         if (msg == null)
                                         {
-                                            msg = SPService.UninstallWebtrendsAssetsList(siteEntity); ;
+                                            msg = SPService.UninstallCysarexAssetsList(siteEntity); ;
                                             site.UpdateStatus(msg);
 
                                             if (msg == null)
@@ -191,7 +191,7 @@ namespace EAT.Business.Batch
                                     var customActionId = SPService.GetSiteConfigValue(siteEntity,"wtCustomActionId");
                                     site.UpdateStatus(EATConstants.Step_Config_GetCustomActionId, null);
 
-                                    msg = SPService.ValidateWebtrendsCustomAction(siteEntity, customActionId);
+                                    msg = SPService.ValidateCysarexCustomAction(siteEntity, customActionId);
                                     site.UpdateStatus(EATConstants.Step_Config_ValidCustomAction, msg);
 
                                     if (msg == null)

@@ -256,7 +256,7 @@ namespace EAT.Business.Batch
         /// </summary>
         private string GetBatchDir()
         {
-            string batchDir = SystemUtil.GetInstance().GetBatchsPath() + @"\" + CurrentUser.UserAccount;
+            string batchDir = Path.Combine(SystemUtil.GetInstance().GetBatchsPath(), CurrentUser.UserAccount);
 
             return FileUtil.CheckDir(batchDir);
 
@@ -341,7 +341,7 @@ namespace EAT.Business.Batch
         {
             
 
-            string path = GetBatchDir() + "\\Working.txt";
+            string path = Path.Combine(GetBatchDir(), "Working.txt");
 
             if (!File.Exists(path))
             {
@@ -415,7 +415,7 @@ namespace EAT.Business.Batch
                 }
             }                        
             emailContent.Add("Best & Regards");
-            emailContent.Add("Webtrends SharePoint Tag Administrator");            
+            emailContent.Add("Cysarex SharePoint Tag Administrator");            
 
             Logger.Info("GetMailContentFromBatch completed");
             

@@ -40,7 +40,7 @@ namespace EAT.Business.Service
 
         private By SiteCollectionsTab = By.Id("Ribbon.TenantAdmin.SiteCollections-title");
 
-        private By WAAField = By.XPath("//div[@title='Webtrends Advanced Analytics']/../..");
+        private By WAAField = By.XPath("//div[@title='Cysarex Advanced Analytics']/../..");
 
         private By VersionIdField = By.Id("ctl00_PlaceHolderMain_appVersionProperties");
 
@@ -61,7 +61,7 @@ namespace EAT.Business.Service
         #endregion
 
         #region url
-        private string AppPathForWAA = @"/_layouts/15/addanapp.aspx#qry=Webtrends Advanced Analytics";
+        private string AppPathForWAA = @"/_layouts/15/addanapp.aspx#qry=Cysarex Advanced Analytics";
 
         private string FileInputFieldId = "ctl00_PlaceHolderMain_ctl02_ctl04_InputFile";
 
@@ -403,7 +403,7 @@ namespace EAT.Business.Service
                     driver.Navigate().GoToUrl(url);
                     if (PollForElementState(driver, this.APPSearchField))
                     {
-                        driver.FindElement(this.APPSearchField).SendKeys("Webtrends Advanced Analytics");
+                        driver.FindElement(this.APPSearchField).SendKeys("Cysarex Advanced Analytics");
                         if (PollForElementState(driver, this.AppSearchBtnField))
                         {
 
@@ -480,14 +480,14 @@ namespace EAT.Business.Service
             bool uploaded = false;
 
             string appNewName = appFileName.Split('-')[0] + ".app";
-            string appPackagesPath = SystemUtil.GetInstance().GetWAAPackagesDic(this.SPAdmin.AdminUrl)+ "\\temp\\";
+            string appPackagesPath = Path.Combine(SystemUtil.GetInstance().GetWAAPackagesDic(this.SPAdmin.AdminUrl), "temp") + Path.DirectorySeparatorChar;
 
             if (!Directory.Exists(appPackagesPath))
             {
                 Directory.CreateDirectory(appPackagesPath);
             }
 
-            File.Copy(SystemUtil.GetInstance().GetWAAPackagesDic(this.SPAdmin.AdminUrl) + "\\" + appFileName, appPackagesPath + appNewName, true);
+            File.Copy(Path.Combine(SystemUtil.GetInstance().GetWAAPackagesDic(this.SPAdmin.AdminUrl), appFileName), appPackagesPath + appNewName, true);
 
             OpenQA.Selenium.PhantomJS.PhantomJSDriverService driverService = OpenQA.Selenium.PhantomJS.PhantomJSDriverService.CreateDefaultService(this.PhantomJSDriverPath, EATConstants.PhantomJSForUpdate_FileName);
             driverService.WebSecurity = false;

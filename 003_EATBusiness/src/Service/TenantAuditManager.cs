@@ -13,7 +13,7 @@ namespace EAT.Business.Service {
             this.UserAccount = userAccount;
             this.From = from;
 
-            AuditRepository = SystemUtil.GetInstance().GetAuditLogPath() + "\\" + this.AdminUrl;
+            AuditRepository = System.IO.Path.Combine(SystemUtil.GetInstance().GetAuditLogPath(), this.AdminUrl);
             AuditLog.CreateAppender(AdminUrl, AuditRepository);
             AuditLog.CleanUp(AuditRepository, DateTime.Now.AddDays(-SystemUtil.GetInstance().GetAuditLogKeepDays()));
         }
