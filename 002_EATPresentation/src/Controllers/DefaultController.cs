@@ -481,7 +481,7 @@ namespace EAT.Presentation.Controllers
             }
             if (!string.IsNullOrEmpty(appName))
             {
-                string appPath = SPService.GetWAAPackagesDic() + "\\" + appName;
+                string appPath = Path.Combine(SPService.GetWAAPackagesDic(), appName);
                 if (!IsPlainFileName(appName) || !System.IO.File.Exists(appPath))
                 {
                     return Json(JsonUtil.buildFailedError("No such app found", "THe app your selected is not exising."), JsonRequestBehavior.AllowGet);
@@ -728,7 +728,7 @@ namespace EAT.Presentation.Controllers
             {
                 throw new Exception("Session has timed out, please re-log in to service.");
             }
-            string path = SystemUtil.GetInstance().GetBatchsPath() + "\\" + SPService.GetAdmin().UserAccount + "\\" + fileName;
+            string path = Path.Combine(SystemUtil.GetInstance().GetBatchsPath(), SPService.GetAdmin().UserAccount, fileName);
             if (IsPlainFileName(fileName) && System.IO.File.Exists(path))
             {
                 HttpResponse response = System.Web.HttpContext.Current.Response;
@@ -1166,7 +1166,7 @@ namespace EAT.Presentation.Controllers
                 Logger.ErrorFormat("The uploaded app file name {0} is invalid.", appFile.FileName);
                 return Json(JsonUtil.buildFailedError("Upload App", "The uploaded app file is invalid."), JsonRequestBehavior.AllowGet);
             }
-            string serverSitePath = SPService.GetWAAPackagesDic() + "\\" + fileName;
+            string serverSitePath = Path.Combine(SPService.GetWAAPackagesDic(), fileName);
             appFile.SaveAs(serverSitePath);
             Logger.InfoFormat("The uploaded file: {0}, temporary storage app file named {1}", appFile.FileName, fileName);
 
@@ -1223,7 +1223,7 @@ namespace EAT.Presentation.Controllers
                 Logger.ErrorFormat("The version number {0} of the uploaded app file is invalid.", versionNo);
                 return Json(JsonUtil.buildFailedError("Upload App", "The uploaded app file is invalid."), JsonRequestBehavior.AllowGet);
             }
-            string path = SPService.GetWAAPackagesDic() + "\\" + appName + "-" + versionNo + ".app";
+            string path = Path.Combine(SPService.GetWAAPackagesDic(), appName + "-" + versionNo + ".app");
             //If the app that version is same as the one that uploaded before. Given alert.
             if (System.IO.File.Exists(path))
             {
@@ -1253,7 +1253,7 @@ namespace EAT.Presentation.Controllers
                 Logger.ErrorFormat("Remove file {0} faild. Invalid file name.", deleteFileName);
                 return Json(JsonUtil.buildFailedError("Remove app file", "Unable to remove app."), JsonRequestBehavior.AllowGet);
             }
-            string path = SPService.GetWAAPackagesDic() + "\\" + deleteFileName;
+            string path = Path.Combine(SPService.GetWAAPackagesDic(), deleteFileName);
             try
             {
                 System.IO.File.Delete(path);
@@ -1284,13 +1284,13 @@ namespace EAT.Presentation.Controllers
                 Logger.ErrorFormat("Failed to upload app file {0} to AppCatalog site. Invalid file name.", appFileName);
                 return Json(JsonUtil.buildFailedError("Upload app file to AppCatalog site", "Failed to upload app file to AppCatalog site."), JsonRequestBehavior.AllowGet);
             }
-            string path = SPService.GetWAAPackagesDic() + "\\" + appFileName;
+            string path = Path.Combine(SPService.GetWAAPackagesDic(), appFileName);
             ResultMsg validateResult = ValidateAppCatalogAddress();
             if (validateResult == null)
             {
                 try
                 {
-                    SPService.UploadToAppCatalog(path);
+                    SPService.UploadToAppCatalog(appFileName);
                     Audit.Log("Upload WAA package " + appFileName + " to AppCatalog site successfully.");
                     return Json(JsonUtil.buildSuccessInfo("Upload app file to AppCatalog site", "Upload app file successfully."), JsonRequestBehavior.AllowGet);
                 }
@@ -1375,7 +1375,7 @@ namespace EAT.Presentation.Controllers
             {
                 throw new Exception("Session has timed out, please re-log in to service.");
             }
-            string path = Audit.AuditRepository + "\\" + fileName;
+            string path = Path.Combine(Audit.AuditRepository, fileName);
             if (IsPlainFileName(fileName) && System.IO.File.Exists(path))
             {
                 HttpResponse response = System.Web.HttpContext.Current.Response;
@@ -1401,7 +1401,7 @@ namespace EAT.Presentation.Controllers
             }
             if (!string.IsNullOrEmpty(appName))
             {
-                string appPath = SPService.GetWAAPackagesDic() + "\\" + appName;
+                string appPath = Path.Combine(SPService.GetWAAPackagesDic(), appName);
                 if (!IsPlainFileName(appName) || !System.IO.File.Exists(appPath))
                 {
                     return Json(JsonUtil.buildFailedError("No such app found", "Unable to find the selected application"), JsonRequestBehavior.AllowGet);
