@@ -20,10 +20,10 @@ namespace EAT.Presentation
             AreaRegistration.RegisterAllAreas();
             RouteConfig.RegisterRoutes(RouteTable.Routes);
            
-            PropertiesUtil.CreateInstance(Server.MapPath("System.properties"));
+            PropertiesUtil.CreateInstance(Server.MapPath("~/System.properties"));
             PropertiesUtil.GetInstance().Add(EATConstants.KEY_PhantomJS_Path,
-                Server.MapPath(EATConstants.VAL_PhantomJS_Path));
-            PreferenceUtil.CreateInstance(Server.MapPath("Preference.properties"));
+                Server.MapPath("~/" + EATConstants.VAL_PhantomJS_Path));
+            PreferenceUtil.CreateInstance(Server.MapPath("~/Preference.properties"));
             SystemUtil.GetInstance().SetUp();
         }
     }
