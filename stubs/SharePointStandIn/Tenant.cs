@@ -33,6 +33,7 @@ class Tenant
     readonly object gate = new();
     readonly string dataPath, baseUrl;
     List<(string User, string Password)> accounts = new();
+    List<string> appLists = new(); // the lists that the app makes in the site it is installed on
     Site admin;
     List<Site> sites = new();
 
@@ -57,7 +58,8 @@ class Tenant
                 site.Files[file] = BuildPackage(Path.GetFileNameWithoutExtension(file),
                     item.Fields.GetValueOrDefault("AppVersion") ?? "1.0.0.0", item.Fields.GetValueOrDefault("Title"));
             }
-        lock (gate) { accounts = newAccounts; admin = newAdmin; sites = newSites; }
+        var newAppLists = root["appLists"]?.AsArray().Select(n => (string)n).ToList() ?? new();
+        lock (gate) { accounts = newAccounts; admin = newAdmin; sites = newSites; appLists = newAppLists; }
     }
 
     static Site ReadSite(JsonNode n, string name, string url)
@@ -186,6 +188,7 @@ class Tenant
                     throw Fail("The app is already installed on this site.");
                 var app = new AppInstance { Id = Guid.NewGuid(), Title = title, Version = version };
                 site.Apps.Add(app);
+                foreach (string list in appLists) site.Lists.TryAdd(list, new());
                 return AppJson(app);
             }
             case "uninstallApp":

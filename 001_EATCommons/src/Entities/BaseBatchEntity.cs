@@ -133,7 +133,8 @@ namespace EAT.Commons.Entities
         /// <returns></returns>
         public BatchSiteEntity GetSite(string Url)
         {
-            return this.DicBatchUpdateSite[Url];
+            BatchSiteEntity site;
+            return this.DicBatchUpdateSite.TryGetValue(Url, out site) ? site : null;
         }
 
         /// <summary>
