@@ -56,9 +56,12 @@ case "${1:-}" in
     stop) stop ;;
     test)
         stop; start
+        # the tests save preferences through the site: keep the user's file as it was
+        cp "$ROOT/002_EATPresentation/Preference.properties" "$RUN/Preference.properties"
         dotnet test "$ROOT/004_EATTests" -nologo
         rc=$?
         stop
+        cp "$RUN/Preference.properties" "$ROOT/002_EATPresentation/Preference.properties"
         exit $rc ;;
     *) echo "usage: $0 start|stop|test" >&2; exit 2 ;;
 esac
