@@ -16,7 +16,7 @@ tenant.Load();
 
 var builder = WebApplication.CreateBuilder();
 builder.Logging.SetMinimumLevel(LogLevel.Warning);
-builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port));
+builder.WebHost.ConfigureKestrel(k => { k.Listen(IPAddress.Loopback, port); k.Listen(IPAddress.IPv6Loopback, port); });
 var app = builder.Build();
 app.Map("/{**path}", Handle);
 Console.WriteLine($"SharePoint stand-in listening on http://127.0.0.1:{port} (data: {dataPath})");
@@ -32,6 +32,11 @@ async Task Handle(HttpContext ctx)
     {
         try { tenant.Load(); answer = (200, new JsonObject()); }
         catch (Exception e) { answer = (500, Tenant.Error("Reset failed: " + e.Message)); }
+    }
+    else if (Tenant.IsPage(path))
+    {
+        await tenant.ServePage(ctx); // the browser side: see Pages.cs
+        return;
     }
     else if (!tenant.Authenticate(ctx.Request.Headers.Authorization.ToString()))
     {
@@ -50,13 +55,6 @@ async Task Handle(HttpContext ctx)
         var buffer = new MemoryStream();
         await ctx.Request.Body.CopyToAsync(buffer);
         answer = tenant.Upload(path, buffer.ToArray());
-    }
-    else if (method == "GET" && tenant.Download(path) is byte[] file)
-    {
-        // Not part of the protocol: lets a test read back a package kept by an upload (File.OpenBinaryDirect).
-        ctx.Response.ContentType = "application/octet-stream";
-        await ctx.Response.Body.WriteAsync(file);
-        return;
     }
     else
     {

@@ -23,7 +23,7 @@ class Site
     public Dictionary<string, byte[]> Files = new(StringComparer.OrdinalIgnoreCase); // app catalog packages by file name
 }
 
-class Tenant
+partial class Tenant
 {
     const string AggregatedList = "DO_NOT_DELETE_SPLIST_TENANTADMIN_AGGREGATED_SITECOLLECTIONS";
     const string CatalogList = "Apps for SharePoint";
@@ -99,19 +99,20 @@ class Tenant
         try { pair = Encoding.UTF8.GetString(Convert.FromBase64String(header[6..].Trim())); }
         catch (FormatException) { return false; }
         int colon = pair.IndexOf(':');
-        if (colon < 0) return false;
+        return colon >= 0 && CheckAccount(pair[..colon], pair[(colon + 1)..]);
+    }
+
+    bool CheckAccount(string user, string password)
+    {
         lock (gate)
-            return accounts.Any(a => string.Equals(a.User, pair[..colon], StringComparison.OrdinalIgnoreCase)
-                && a.Password == pair[(colon + 1)..]);
+            return accounts.Any(a => string.Equals(a.User, user, StringComparison.OrdinalIgnoreCase) && a.Password == password);
     }
 
     public (int, JsonNode) ProcessQuery(string sitePath, JsonArray ops)
     {
         lock (gate)
         {
-            Site site = sitePath == "" ? admin
-                : sitePath.StartsWith("/sites/", StringComparison.OrdinalIgnoreCase)
-                    ? sites.Find(s => s.Name.Equals(sitePath[7..], StringComparison.OrdinalIgnoreCase)) : null;
+            Site site = FindSite(sitePath);
             if (site == null) return (404, Error($"Site {baseUrl}{sitePath} was not found."));
             var results = new JsonArray();
             foreach (JsonNode op in ops)
@@ -130,30 +131,24 @@ class Tenant
             Match m = CatalogFile.Match(path);
             Site catalog = sites.Find(s => s.Name.Equals("appcatalog", StringComparison.OrdinalIgnoreCase));
             if (!m.Success || catalog == null) return (404, Error($"PUT {path} was not found."));
-            string title, version;
-            try { (title, version, _) = ReadPackage(bytes); }
-            catch (InvalidOperationException e) { return (500, Error(e.Message)); }
-            string file = m.Groups[1].Value;
-            List<Item> list = catalog.Lists.TryGetValue(CatalogList, out var l) ? l : catalog.Lists[CatalogList] = new();
-            Item item = list.Find(i => string.Equals(i.Fields.GetValueOrDefault("FileLeafRef"), file, StringComparison.OrdinalIgnoreCase));
-            if (item == null) list.Add(item = new Item { Id = list.Select(i => i.Id).DefaultIfEmpty().Max() + 1 });
-            item.Fields["Title"] = title;
-            item.Fields["FileLeafRef"] = file;
-            item.Fields["AppVersion"] = version;
-            catalog.Files.Remove(file);
-            catalog.Files[file] = bytes;
-            return (200, new JsonObject());
+            return Store(catalog, m.Groups[1].Value, bytes) is string error ? (500, Error(error)) : (200, new JsonObject());
         }
     }
 
-    public byte[] Download(string path)
+    /// <summary>Adds or replaces (same file name) the package in the App Catalog; answers the error, or null.</summary>
+    string Store(Site catalog, string file, byte[] bytes)
     {
-        lock (gate)
-        {
-            Match m = CatalogFile.Match(path);
-            Site catalog = sites.Find(s => s.Name.Equals("appcatalog", StringComparison.OrdinalIgnoreCase));
-            return m.Success && catalog != null ? catalog.Files.GetValueOrDefault(m.Groups[1].Value) : null;
-        }
+        string title, version;
+        try { (title, version, _) = ReadPackage(bytes); }
+        catch (InvalidOperationException e) { return e.Message; }
+        List<Item> list = catalog.Lists.TryGetValue(CatalogList, out var l) ? l : catalog.Lists[CatalogList] = new();
+        Item item = list.Find(i => string.Equals(i.Fields.GetValueOrDefault("FileLeafRef"), file, StringComparison.OrdinalIgnoreCase));
+        if (item == null) list.Add(item = new Item { Id = list.Select(i => i.Id).DefaultIfEmpty().Max() + 1 });
+        item.Fields["Title"] = title;
+        item.Fields["FileLeafRef"] = file;
+        item.Fields["AppVersion"] = version;
+        catalog.Files[file] = bytes;
+        return null;
     }
 
     // ---- operations ----------------------------------------------------------------------------------
@@ -183,13 +178,7 @@ class Tenant
             case "installApp":
             {
                 RequireSideLoading(site);
-                (string title, string version, _) = ReadPackage(Package(op));
-                if (site.Apps.Any(a => string.Equals(a.Title, title, StringComparison.OrdinalIgnoreCase)))
-                    throw Fail("The app is already installed on this site.");
-                var app = new AppInstance { Id = Guid.NewGuid(), Title = title, Version = version };
-                site.Apps.Add(app);
-                foreach (string list in appLists) site.Lists.TryAdd(list, new());
-                return AppJson(app);
+                return AppJson(AddApp(site, Package(op)));
             }
             case "uninstallApp":
                 site.Apps.Remove(FindApp(site, Id(op)));
@@ -276,6 +265,18 @@ class Tenant
 
     static CustomAction FindAction(Site site, Guid id) => site.CustomActions.Find(a => a.Id == id)
         ?? throw Fail($"User custom action {id} was not found.");
+
+    /// <summary>Installs the package on the site; the app makes its lists (appLists) there.</summary>
+    AppInstance AddApp(Site site, byte[] package)
+    {
+        (string title, string version, _) = ReadPackage(package);
+        if (site.Apps.Any(a => string.Equals(a.Title, title, StringComparison.OrdinalIgnoreCase)))
+            throw Fail("The app is already installed on this site.");
+        var app = new AppInstance { Id = Guid.NewGuid(), Title = title, Version = version };
+        site.Apps.Add(app);
+        foreach (string list in appLists) site.Lists.TryAdd(list, new());
+        return app;
+    }
 
     static void RequireSideLoading(Site site)
     {
