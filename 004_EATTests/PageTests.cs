@@ -20,10 +20,15 @@ namespace EAT.Tests
             TestSetup.ResetSharePoint();
             browser = new PhantomJSDriver(Path.Combine(TestSetup.Root, "002_EATPresentation", "PhantomJS"));
             browser.Navigate().GoToUrl(TestSetup.SiteUrl + "/");
+            // counts the page's requests that have not been answered yet
+            ((IJavaScriptExecutor)browser).ExecuteScript("window.pending = 0; var send = XMLHttpRequest.prototype.send;"
+                + "XMLHttpRequest.prototype.send = function (body) { window.pending++; this.addEventListener('loadend', function () { window.pending--; }); send.call(this, body); };");
             SignIn("wrong");
             Assert.Contains("password does not match", Message("error"));
             SignIn(TestSetup.Password);
-            Wait(() => Rows("sites") == 6);
+            Click("clearCache");
+            Click("loadSites");
+            Assert.Equal(6, Rows("sites"));
         }
 
         public void Dispose()
@@ -43,7 +48,7 @@ namespace EAT.Tests
             Click("loginForm button");
         }
 
-        private void Wait(Func<bool> done, string what = null)
+        private void Wait(Func<bool> done, string what)
         {
             for (int i = 0; i < 300 && !done(); i++)
             {
@@ -53,19 +58,16 @@ namespace EAT.Tests
         }
 
         /// <summary>
-        /// Clicks (by id, or a CSS selector) and waits for the answer.
+        /// Clicks (by id, or a CSS selector) and waits until the page has its answers.
         /// </summary>
         private void Click(string target)
         {
-            ((IJavaScriptExecutor)browser).ExecuteScript("document.getElementById('message').className = 'waiting'; document.getElementById('output').textContent = '';");
-            browser.FindElement(target.Contains(" ") || target.Contains("[") ? By.CssSelector("#" + target) : By.Id(target)).Click();
-            Wait(() => browser.FindElement(By.Id("message")).GetAttribute("class") != "waiting" || browser.FindElement(By.Id("output")).Text != "",
-                target + ": " + browser.FindElement(By.Id("message")).Text);
+            browser.FindElement(target.Contains(" ") ? By.CssSelector("#" + target) : By.Id(target)).Click();
+            Wait(() => Convert.ToInt32(((IJavaScriptExecutor)browser).ExecuteScript("return window.pending;")) == 0, target);
         }
 
         private string Message(string kind)
         {
-            Wait(() => browser.FindElement(By.Id("message")).GetAttribute("class") != "waiting");
             Assert.Equal(kind, browser.FindElement(By.Id("message")).GetAttribute("class"));
             return browser.FindElement(By.Id("message")).Text;
         }
@@ -107,7 +109,7 @@ namespace EAT.Tests
             Assert.Equal(3, Rows("sites"));
             Click("prevPage");
             Assert.Equal(3, Rows("sites"));
-            browser.FindElement(By.Id("selectAll")).Click();
+            Click("selectAll");
             browser.FindElement(By.CssSelector("#attributes input[value=TrackEnabled]")).Click();
             Click("filterSites");
             Assert.Empty(browser.FindElements(By.CssSelector("#sites input:checked")));
@@ -136,7 +138,7 @@ namespace EAT.Tests
             Assert.Equal(2, Rows("config"));
             browser.FindElement(By.CssSelector("#configType option[value=wtplugins]")).Click();
             Click("getDefaultConfig");
-            browser.FindElement(By.Id("addConfigItem")).Click();
+            Click("addConfigItem");
             browser.FindElements(By.CssSelector("#config input")).First().SendKeys("x");
             Click("saveConfig");
             Assert.Contains("Save plugins successfully", Message("success"));
@@ -181,15 +183,20 @@ namespace EAT.Tests
             Assert.Contains("Successfully triggered", Message("success"));
             Click("getLoadAppBatch");
             Click("getBatchFiles");
-            Wait(() => browser.FindElements(By.LinkText("Working.txt")).Count == 1);
+            Assert.Single(browser.FindElements(By.LinkText("Working.txt")));
 
+            for (int i = 0; i < 10 && browser.FindElements(By.CssSelector("#packages li")).Count > 0; i++)
+            {
+                Click("packages button");
+            }
+            Assert.Empty(browser.FindElements(By.CssSelector("#packages li")));
             string package = Path.Combine(Path.GetTempPath(), "CysarexAdvancedAnalytics.app");
             File.WriteAllBytes(package, AppTests.Package("CysarexAdvancedAnalytics", "1.0.0.9"));
             browser.FindElement(By.Name("appPackages")).SendKeys(package);
             Click("uploadForm button");
-            Wait(() => browser.FindElement(By.Id("packages")).Text.Contains("CysarexAdvancedAnalytics-1.0.0.9.app"));
+            Assert.Contains("CysarexAdvancedAnalytics-1.0.0.9.app", browser.FindElement(By.Id("packages")).Text);
             Click("packages button:nth-of-type(2)");
-            browser.FindElement(By.Id("reload")).Click();
+            Click("reload");
             Click("getUploadedAppVersion");
             Assert.Contains("1.0.0.9", Output());
             Click("packages button");
@@ -197,7 +204,7 @@ namespace EAT.Tests
             Click("saveVersionNumber");
 
             Click("getAuditLogFiles");
-            Wait(() => browser.FindElements(By.CssSelector("#auditLogFiles a")).Count > 0);
+            Assert.NotEmpty(browser.FindElements(By.CssSelector("#auditLogFiles a")));
             Click("syncLater");
             Assert.Contains("it will run after 1 hour(s)", Message("success"));
             Click("syncNow");

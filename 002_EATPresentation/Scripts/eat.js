@@ -46,7 +46,7 @@ function encode(fields) {
     return parts.join("&");
 }
 
-function post(action, fields, done) { send("POST", "/Default/" + action, encode(fields || {}), done); }
+function post(action, fields, done, after) { send("POST", "/Default/" + action, encode(fields || {}), done, after); }
 
 function get(action, fields, done) { send("GET", "/Default/" + action + "?" + encode(fields || {}), null, done); }
 
@@ -189,7 +189,7 @@ function loadPackages() {
             select.add(new Option(name, name));
             var item = document.createElement("li");
             item.appendChild(document.createTextNode(name + " "));
-            button(item, "Remove", function () { post("RemoveAppFile", { deleteFileName: name }, loadPackages); });
+            button(item, "Remove", function () { post("RemoveAppFile", { deleteFileName: name }, null, loadPackages); });
             button(item, "Upload to the App Catalog", function () { post("UploadToAppCatalog", { appFileName: name }); });
             list.appendChild(item);
         });
