@@ -41,7 +41,7 @@ namespace EAT.Business.Service
 
         private const string FieldGroup = "Group";
 
-        protected const string WTCustomActionId = "wtCustomActionId";
+        private const string WTCustomActionId = "wtCustomActionId";
 
         private const string EnableTracking = "Enable Tracking";
 
