@@ -648,11 +648,7 @@ namespace EAT.Business.Service
         public void SaveScriptBlock(SiteEntity site, String scriptBlock)
         {
             site.CysarexLoadJs = scriptBlock;
-            ResultMsg msg = ValidateCysarexCustomAction(site, GetSiteConfigValue(site, WTCustomActionId));
-            if (msg != null)
-            {
-                throw new InvalidOperationException(msg.MsgContent);
-            }
+            ThrowOnFailure(ValidateCysarexCustomAction(site, GetSiteConfigValue(site, WTCustomActionId)));
         }
 
         /// <summary>
