@@ -15,22 +15,11 @@ namespace Microsoft.SharePoint.Client
             Lists = new ListCollection(context);
         }
 
-        public string Title { get; private set; }
-
-        public string Url { get; private set; }
-
         public ListCollection Lists { get; private set; }
 
         internal override Dictionary<string, object> LoadOp()
         {
             return Op("web");
-        }
-
-        internal override void Fill(object result)
-        {
-            Dictionary<string, object> web = (Dictionary<string, object>)result;
-            Title = (string)web["title"];
-            Url = (string)web["url"];
         }
 
         public AppInstance LoadAndInstallApp(Stream appPackageStream)
@@ -236,10 +225,7 @@ namespace Microsoft.SharePoint.Client
 
     public enum FeatureDefinitionScope
     {
-        None,
-        Farm,
-        Site,
-        Web
+        None
     }
 
     public class Feature : ClientObject
