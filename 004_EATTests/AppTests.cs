@@ -105,6 +105,15 @@ namespace EAT.Tests
         }
 
         [Fact]
+        public void AWrongAppCatalogAddressIsReported()
+        {
+            Upload(session, Package("CysarexAdvancedAnalytics", "1.0.0.5"));
+            session.Post("SetUserPreference", "isReceive", "false", "emailAddress", "", "appCatalogAddress", TestSetup.Site("nocatalog"));
+            Assert.Equal("Please set AppCatalog site address correctly in the Setup dialog!",
+                session.PostJson("UploadToAppCatalog", "appFileName", "CysarexAdvancedAnalytics-1.0.0.5.app")["MsgContent"]);
+        }
+
+        [Fact]
         public void DeployUpgradeAndUndeployBatchesChangeTheSites()
         {
             Upload(session, Package("CysarexAdvancedAnalytics", "1.0.0.5"));
@@ -125,6 +134,9 @@ namespace EAT.Tests
             Assert.Equal("Completed", SiteOf(undeploy, hr)["Status"]);
             Assert.Equal("Warning", SiteOf(undeploy, finance)["Status"]);
             Assert.Equal(false, session.PostJson("RefreshSite", "url", hr)["IsWAAInstalled"]);
+
+            RunBatch(session, "CreateUpgradeRequest", "urls", finance, "appName", "CysarexAdvancedAnalytics-1.0.0.5.app");
+            Assert.Equal("1.0.0.5", session.PostJson("LoadSite", "url", finance)["WAAVersion"]);
         }
 
         [Fact]
@@ -155,6 +167,7 @@ namespace EAT.Tests
             Assert.Equal("error", session.PostJson("RemoveBatch", "batchNo", configNo)["MsgType"]);
             session.PostJson("EndBatch", "batchNo", configNo);
             Assert.Equal("success", session.PostJson("RemoveBatch", "batchNo", configNo)["MsgType"]);
+            Assert.Equal("No batch to process.", session.PostJson("GetBatchByNo", "batchNo", configNo)["MsgContent"]);
 
             session.PostJson("TriggerBatch", "batchNo", firstNo);
             Thread.Sleep(2000);

@@ -33,6 +33,10 @@ async Task Handle(HttpContext ctx)
         try { tenant.Load(); answer = (200, new JsonObject()); }
         catch (Exception e) { answer = (500, Tenant.Error("Reset failed: " + e.Message)); }
     }
+    else if (!tenant.HoldsSite(path)) // as SharePoint: a site collection the tenant does not hold is 404, signed in or not
+    {
+        answer = (404, Tenant.Error($"{method} {path} was not found."));
+    }
     else if (Tenant.IsPage(path))
     {
         await tenant.ServePage(ctx); // the browser side: see Pages.cs

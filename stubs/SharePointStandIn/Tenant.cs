@@ -102,6 +102,13 @@ partial class Tenant
         return colon >= 0 && CheckAccount(pair[..colon], pair[(colon + 1)..]);
     }
 
+    /// <summary>False when the path is under /sites/ and names a site collection that the tenant does not hold.</summary>
+    public bool HoldsSite(string path)
+    {
+        if (!path.StartsWith("/sites/", StringComparison.OrdinalIgnoreCase)) return true;
+        lock (gate) return FindSite("/sites/" + path[7..].Split('/')[0]) != null;
+    }
+
     bool CheckAccount(string user, string password)
     {
         lock (gate)

@@ -213,6 +213,7 @@ namespace EAT.Commons.Entities
                     break;
                 }
             }
+            if (tmpBatch == null) return null;
             tmpBatch.PrevBatchNo = GetPrevBatchNo(index);
             tmpBatch.NextBatchNo = GetNextBatchNo(index);
             return tmpBatch;

@@ -210,7 +210,7 @@ namespace EAT.Business.Batch
         /// </summary>
         public object GetBatchByNo(string batchNo)
         {
-            return this.CurrentUser.GetBatch(batchNo).ToVO();
+            return this.CurrentUser.GetBatch(batchNo)?.ToVO();
         }
 
         /// <summary>

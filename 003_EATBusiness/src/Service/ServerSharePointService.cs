@@ -155,7 +155,7 @@ namespace EAT.Business.Service
             }
             if (!RefreshSiteStatus(bsite.Url).IsWAAInstalled)
             {
-                return DeployAppForUpgrade(bsite);
+                return DeployAppForUpgrade(bsite, appName);
             }
             using (ClientContext context = CreateContext(bsite.Url))
             {
@@ -168,8 +168,16 @@ namespace EAT.Business.Service
 
         public override bool DeployAppForUpgrade(BatchSiteEntity bsite)
         {
+            return DeployAppForUpgrade(bsite, null);
+        }
+
+        /// <summary>
+        /// Installs the chosen package (the newest one when none is chosen) on a site that does not have the app.
+        /// </summary>
+        private bool DeployAppForUpgrade(BatchSiteEntity bsite, string appName)
+        {
             bsite.UpdateStatus(5, null);
-            return Install(bsite, null, 6);
+            return Install(bsite, appName, 6);
         }
     }
 }
