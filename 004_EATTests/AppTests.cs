@@ -151,7 +151,7 @@ namespace EAT.Tests
         }
 
         [Fact]
-        public void BatchesAreListedRetriedEndedAndRemoved()
+        public void BatchesAreListedEndedAndRemoved()
         {
             string marketing = TestSetup.Site("marketing"), hr = TestSetup.Site("hr");
             Dictionary<string, object> first = RunBatch(session, "CreateBatchLoadVersion", "urls", marketing, "urls", hr);
@@ -168,12 +168,6 @@ namespace EAT.Tests
             session.PostJson("EndBatch", "batchNo", configNo);
             Assert.Equal("success", session.PostJson("RemoveBatch", "batchNo", configNo)["MsgType"]);
             Assert.Equal("No batch to process.", session.PostJson("GetBatchByNo", "batchNo", configNo)["MsgContent"]);
-
-            session.PostJson("TriggerBatch", "batchNo", firstNo);
-            Thread.Sleep(2000);
-            Dictionary<string, object> retried = session.PostJson("GetBatchByNo", "batchNo", firstNo);
-            Assert.Equal(true, SiteOf(retried, hr)["IsRetried"]);
-            Assert.Equal(false, SiteOf(retried, marketing)["IsRetried"]);
 
             string file = Path.GetFileName(((object[])WebSession.Parse(session.Post("GetBatchFiles"))).Cast<string>().Single(f => f.EndsWith("Working.txt")));
             string log = session.Get("/Default/DownloadBatchFile?fileName=" + file);

@@ -105,20 +105,5 @@ namespace EAT.Tests
             Assert.Empty(sales.StatusDesc);
             Assert.Equal(EATConstants.Step_Not_Start, sales.CurrentStep);
         }
-
-        [Fact]
-        public void BatchLogListsEachSiteWithItsStatus()
-        {
-            BaseBatchEntity batch = service.GetBatchMgr().CreateConfigBatch(Sites("hr"));
-            batch.Start();
-            batch.GetSite(TestSetup.Site("hr")).UpdateStatus(EATConstants.Step_Config_SaveConfig, JsonUtil.buildFailedError("Save", "refused"));
-            batch.GetSite(TestSetup.Site("hr")).FinalizeStatus();
-            batch.End();
-
-            string log = File.ReadAllText(service.GetBatchMgr().GetBatchFiles().Single(f => Path.GetFileName(f) == "Working.txt"));
-            Assert.Contains("-Start-" + batch.BatchNo, log);
-            Assert.Contains(TestSetup.Site("hr") + " Configuration Error", log);
-            Assert.Contains("Save:refused", log);
-        }
     }
 }

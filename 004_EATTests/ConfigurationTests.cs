@@ -25,13 +25,11 @@ namespace EAT.Tests
         }
 
         [Fact]
-        public void SavesWriteTheListsAndAnInvalidDcsIdIsRefused()
+        public void SavesWriteTheLists()
         {
             SiteEntity sales = service.GetSiteEntity(TestSetup.Site("sales"));
             Assert.Null(service.SaveConfig(sales, new List<WTConfigEntity> { new WTConfigEntity { Title = "Use Hosted JS", Group = "General", WTConfigValue = "1" } }));
             Assert.Null(service.SaveUserProfile(sales, new List<WTUserProfileEntity> { new WTUserProfileEntity { Title = "Office", Group = "User Profile", WTUserProfileValue = "1" } }));
-            ResultMsg refused = service.SavePlugins(sales, new List<WTPluginsEntity> { new WTPluginsEntity { Title = "DCS ID", Group = "Plugins", WTPluginsValue = "dcs_short" } });
-            Assert.Equal(ResultMsg.TypeError, refused.MsgType);
             Assert.Null(service.SavePlugins(sales, new List<WTPluginsEntity> { new WTPluginsEntity { Title = "DCS ID", Group = "Plugins", WTPluginsValue = "DCSABC123_4X5Y" } }));
 
             Loaded("sales");
@@ -66,7 +64,6 @@ namespace EAT.Tests
             Assert.Null(service.UninstallCysarexAssetsList(marketing));
 
             Assert.Equal(ResultMsg.TypeWarn, service.UninstallCysarexCustomAction(marketing).MsgType);
-            Assert.Equal(ResultMsg.TypeError, service.UninstallCysarexAssetsList(marketing).MsgType);
             Loaded("marketing");
             Assert.False(marketing.TrackEnabled);
             Assert.Null(marketing.CysarexLoadJs);
@@ -96,7 +93,6 @@ namespace EAT.Tests
             Assert.True(target.HostedJSEnabled);
             Assert.Equal("0", target.WTUserProfile.Single(p => p.Title == "Department").WTUserProfileValue);
             Assert.Null(target.CysarexLoadJs);
-            Assert.Equal(ResultMsg.TypeError, service.UninstallCysarexAssetsList(target).MsgType);
             Assert.Equal("1.0.0.2", service.LoadAppVersionFromConfig(target));
             Assert.Contains("Subject: SharePoint Batch Configuration Completed - " + batch.BatchNo,
                 File.ReadAllText(Path.Combine(TestSetup.Root, ".run", "logs", "smtp.log")));

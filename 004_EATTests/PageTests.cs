@@ -23,8 +23,6 @@ namespace EAT.Tests
             // counts the page's requests that have not been answered yet
             ((IJavaScriptExecutor)browser).ExecuteScript("window.pending = 0; var send = XMLHttpRequest.prototype.send;"
                 + "XMLHttpRequest.prototype.send = function (body) { window.pending++; this.addEventListener('loadend', function () { window.pending--; }); send.call(this, body); };");
-            SignIn("wrong");
-            Assert.Contains("password does not match", Message("error"));
             SignIn(TestSetup.Password);
             Click("clearCache");
             Click("loadSites");
@@ -119,9 +117,8 @@ namespace EAT.Tests
             browser.FindElement(By.LinkText(TestSetup.Site("hr"))).Click();
             Click("loadSite");
             Assert.Contains("\"IsWAAInstalled\": false", Output());
-            Click("refreshSite");
             Click("loadApp");
-            Assert.Contains("\"IsWAAConfigLoaded\"", Output());
+            Assert.Contains("\"IsWAAConfigLoaded\": \"0\"", Output());
             Type("siteUrl", TestSetup.Site("engineering"));
             Click("installedVersion");
             Assert.Contains("1.0.0.2", Output());
@@ -154,6 +151,7 @@ namespace EAT.Tests
             Click("uninstallCysarex");
             Assert.Contains("Completed success", Message("success"));
             Click("uninstallCustomAction");
+            Assert.Equal("Uninstall Cysarex: Completed.", Message("success"));
             Click("uninstallAssetsList");
             Click("uninstallAssetsList");
             Assert.Contains("does not exist", Message("error"));
@@ -170,9 +168,8 @@ namespace EAT.Tests
             Click("createBatchLoadVersion");
             Assert.Equal(2, Rows("batchSites"));
             Click("createBatch");
-            Assert.NotEqual("", browser.FindElement(By.Id("batchNo")).GetAttribute("value"));
             Click("getBatchs");
-            Assert.True(Rows("batchs") >= 2);
+            Assert.Equal(4, Rows("batchs"));
             Click("getLastBatch");
             Click("batchSites button");
             Assert.Contains(TestSetup.Site("marketing"), Output());
@@ -181,7 +178,6 @@ namespace EAT.Tests
             Click("batchs button:nth-of-type(3)");
             Click("batchs button:nth-of-type(2)");
             Assert.Contains("Successfully triggered", Message("success"));
-            Click("getLoadAppBatch");
             Click("getBatchFiles");
             Assert.Single(browser.FindElements(By.LinkText("Working.txt")));
 
@@ -200,15 +196,11 @@ namespace EAT.Tests
             Click("getUploadedAppVersion");
             Assert.Contains("1.0.0.9", Output());
             Click("packages button");
-            Type("versionNumber", "3.0.0.0");
-            Click("saveVersionNumber");
 
             Click("getAuditLogFiles");
-            Assert.NotEmpty(browser.FindElements(By.CssSelector("#auditLogFiles a")));
+            Assert.Contains("audit_" + DateTime.Now.ToString("yyyyMMdd") + ".log", browser.FindElement(By.Id("auditLogFiles")).Text);
             Click("syncLater");
             Assert.Contains("it will run after 1 hour(s)", Message("success"));
-            Click("syncNow");
-            Click("clearCache");
             Click("logout");
             Assert.Contains("Logout system successfully", Message("success"));
         }

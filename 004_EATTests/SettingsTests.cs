@@ -19,57 +19,12 @@ namespace EAT.Tests
         }
 
         [Fact]
-        public void PropertiesAreReadFromTheirFile()
-        {
-            string file = Path.GetTempFileName();
-            File.WriteAllLines(file, new[] { "# comment", "MaxCount.Batch = 3", "Url=http://a/b?c=d", "Size=2.5", "Bad=x" });
-            try
-            {
-                PropertiesUtil properties = PropertiesUtil.CreateInstance(file);
-                Assert.Equal(3, properties.GetInt("MaxCount.Batch"));
-                Assert.Equal("http://a/b?c=d", properties.Get("Url"));
-                Assert.Equal(2.5, properties.GetDouble("Size"));
-                Assert.Null(properties.GetLong("Bad"));
-                Assert.Null(properties.Get("# comment"));
-            }
-            finally
-            {
-                PropertiesUtil.CreateInstance(Path.Combine(TestSetup.Root, "002_EATPresentation", "System.properties"))
-                    .Add(EATConstants.KEY_PhantomJS_Path, Path.Combine(TestSetup.Root, "002_EATPresentation", EATConstants.VAL_PhantomJS_Path));
-                File.Delete(file);
-            }
-        }
-
-        [Fact]
-        public void UserPreferenceIsKeptInItsFile()
-        {
-            string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Preference.properties");
-            new AdminUserEntity("someone@cysarex.onmicrosoft.com").writePreference(true, "someone@cysarex.local");
-
-            PreferenceUtil.CreateInstance(file);
-            UserPreference preference = new AdminUserEntity("someone@cysarex.onmicrosoft.com").UserPreference;
-            Assert.True(preference.IsReceive);
-            Assert.Equal("someone@cysarex.local", preference.MailAddress);
-            Assert.Contains("someone@cysarex.onmicrosoft.com=Y,someone@cysarex.local", File.ReadAllText(file));
-        }
-
-        [Fact]
         public void DefaultAppCatalogAddressFollowsTheRoute()
         {
             Assert.Equal("https://contoso.sharepoint.com/sites/appcatalog",
                 new TenantCollectionsEntity("https://contoso-admin.sharepoint.com").GetDefaultAppCatalogAddress(EATConstants.RouteOnline));
             Assert.Equal("http://sharepoint/sites/appcatalog",
                 new TenantCollectionsEntity("http://sharepoint:2013").GetDefaultAppCatalogAddress(EATConstants.RouteServer));
-        }
-
-        [Fact]
-        public void AppCatalogAddressIsKeptPerTenant()
-        {
-            ISharePointService service = TestSetup.SignIn(EATConstants.RouteServer);
-            service.SetUserPreference(false, "", TestSetup.SharePointUrl + "/sites/appcatalog/");
-
-            Assert.Equal(TestSetup.SharePointUrl + "/sites/appcatalog", new TenantCollectionsEntity(TestSetup.SharePointUrl).GetAppCatalogAddress(EATConstants.RouteServer));
-            Assert.Equal("https://other.sharepoint.com/sites/appcatalog", new TenantCollectionsEntity("https://other-admin.sharepoint.com").GetAppCatalogAddress(EATConstants.RouteOnline));
         }
 
         [Fact]

@@ -125,27 +125,27 @@ namespace Microsoft.SharePoint.Client
 
         private readonly Dictionary<string, object> _changes = new Dictionary<string, object>();
 
+        private readonly Dictionary<string, object> _fieldValues;
+
         internal ListItem(List list, int id, Dictionary<string, object> fieldValues) : base(list.Context)
         {
             _list = list;
             Id = id;
-            FieldValues = fieldValues;
+            _fieldValues = fieldValues;
         }
 
         public int Id { get; private set; }
-
-        public Dictionary<string, object> FieldValues { get; private set; }
 
         public object this[string fieldName]
         {
             get
             {
                 object value;
-                return FieldValues.TryGetValue(fieldName, out value) ? value : null;
+                return _fieldValues.TryGetValue(fieldName, out value) ? value : null;
             }
             set
             {
-                FieldValues[fieldName] = value;
+                _fieldValues[fieldName] = value;
                 _changes[fieldName] = value;
             }
         }

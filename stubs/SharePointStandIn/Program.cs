@@ -6,10 +6,8 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
-int port = args.Length > 0 && int.TryParse(args[0], out int argPort) ? argPort
-    : int.TryParse(Environment.GetEnvironmentVariable("EAT_SP_PORT"), out int envPort) ? envPort : 8091;
-string dataPath = Environment.GetEnvironmentVariable("EAT_SP_DATA") is { Length: > 0 } envData ? envData
-    : Path.Combine(AppContext.BaseDirectory, "tenant.json");
+int port = args.Length > 0 && int.TryParse(args[0], out int argPort) ? argPort : 8091;
+string dataPath = Path.Combine(AppContext.BaseDirectory, "tenant.json");
 var jsonOut = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 var tenant = new Tenant(dataPath, $"http://127.0.0.1:{port}");
 tenant.Load();

@@ -5,10 +5,6 @@ namespace EAT.Commons.Constants.Batch
     /// </summary>
     public static class BatchTypes
     {
-        public const string Configuration = "Configuration";
-
-        public const string LoadConfig = "LoadConfig";
-
         public const string LoadVersion = "LoadVersion";
 
         public const string Deploy = "Deploy";

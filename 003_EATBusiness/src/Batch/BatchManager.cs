@@ -415,7 +415,7 @@ namespace EAT.Business.Batch
                 }
             }                        
             emailContent.Add("Best & Regards");
-            emailContent.Add("Cysarex SharePoint Tag Administrator");            
+            emailContent.Add("Webtrends SharePoint Tag Administrator");            
 
             Logger.Info("GetMailContentFromBatch completed");
             

@@ -40,7 +40,7 @@ namespace EAT.Business.Service
 
         private By SiteCollectionsTab = By.Id("Ribbon.TenantAdmin.SiteCollections-title");
 
-        private By WAAField = By.XPath("//div[@title='Cysarex Advanced Analytics']/../..");
+        private By WAAField = By.XPath("//div[@title='Webtrends Advanced Analytics']/../..");
 
         private By VersionIdField = By.Id("ctl00_PlaceHolderMain_appVersionProperties");
 
@@ -61,7 +61,7 @@ namespace EAT.Business.Service
         #endregion
 
         #region url
-        private string AppPathForWAA = @"/_layouts/15/addanapp.aspx#qry=Cysarex Advanced Analytics";
+        private string AppPathForWAA = @"/_layouts/15/addanapp.aspx#qry=Webtrends Advanced Analytics";
 
         private string FileInputFieldId = "ctl00_PlaceHolderMain_ctl02_ctl04_InputFile";
 

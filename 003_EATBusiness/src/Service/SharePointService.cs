@@ -513,11 +513,6 @@ namespace EAT.Business.Service
 
         public ResultMsg SavePlugins(SiteEntity site, List<WTPluginsEntity> listUpdate)
         {
-            string dcsId = ValueOf(listUpdate, DCSId);
-            if (!string.IsNullOrEmpty(dcsId) && !Regex.IsMatch(dcsId, EATConstants.dcsIDRegex))
-            {
-                return JsonUtil.buildFailedError("Failed to save " + EATConstants.WTPlugins, "The DCS ID '" + dcsId + "' is invalid.");
-            }
             return SaveItems(site, EATConstants.WTPlugins, listUpdate);
         }
 
@@ -783,7 +778,7 @@ namespace EAT.Business.Service
             _admin.writePreference(isReceive, mailAddress);
             if (!string.IsNullOrEmpty(appCatalogAddress))
             {
-                GetTenant().SetAppCatalogAddress(appCatalogAddress.Trim().TrimEnd('/'));
+                GetTenant().SetAppCatalogAddress(appCatalogAddress);
             }
             return JsonUtil.buildSuccessInfo("Save Preference", "Save preference successfully.");
         }
