@@ -94,6 +94,7 @@ namespace EAT.Tests
             Assert.Contains("site: '" + marketing.Url + "'", marketing.CysarexLoadJs);
 
             Assert.Equal(new[] { "Enable Tracking", "Use Hosted JS" }, service.GetWTConfigForProcess(marketing).Select(c => c.Title));
+            Assert.ThrowsAny<System.Exception>(() => service.GetWTConfigForProcess(service.GetSiteEntity(TestSetup.Site("hr"))));
             SiteEntity defaults = service.GetSiteWithDefaultConfig(marketing);
             Assert.Equal("0", defaults.WTUserProfile.Single(c => c.Title == "Enable User Profile Collection").WTUserProfileValue);
         }

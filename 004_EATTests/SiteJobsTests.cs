@@ -70,6 +70,7 @@ namespace EAT.Tests
                 session.SignIn("Server");
                 string xml = session.Get("/Default/ExportConfigs?url=" + TestSetup.Site("engineering"));
                 Assert.Contains("<Value>DCSABC123_4X5Y</Value>", xml);
+                Assert.False(session.Send(HttpMethod.Get, "/Default/ExportConfigs?url=" + TestSetup.Site("hr")).IsSuccessStatusCode);
 
                 Dictionary<string, object> imported = Import(session, xml);
                 Assert.Equal(TestSetup.Site("engineering"), imported["Url"]);

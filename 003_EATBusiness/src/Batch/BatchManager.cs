@@ -271,38 +271,40 @@ namespace EAT.Business.Batch
             Logger.InfoFormat("Begin to save batch:{0} logs to file", batchEntity.BatchNo);
             try
             {
-                StreamWriter sw = File.AppendText(GetWorkingFilePath());
-
-                if (batchEntity != null)
+                using (StreamWriter sw = File.AppendText(GetWorkingFilePath()))
                 {
-                    sw.WriteLine("-Start-" + batchEntity.BatchNo);
-                    sw.WriteLine(string.Format("Batch job for {2} started at {0} and ended at {1}. Please review the batch job results below: ", batchEntity.BatchStartDate, batchEntity.BatchEndDate, batchEntity.BatchType));
 
-                    foreach (BatchSiteEntity site in batchEntity.DicBatchUpdateSite.Values)
+                    if (batchEntity != null)
                     {
-                        if (!batchEntity.IsRetried || (batchEntity.IsRetried && site.IsRetried))
-                        {
-                            sw.WriteLine(site.Url + " " + batchEntity.BatchType + " " + site.Status);
+                        sw.WriteLine("-Start-" + batchEntity.BatchNo);
+                        sw.WriteLine(string.Format("Batch job for {2} started at {0} and ended at {1}. Please review the batch job results below: ", batchEntity.BatchStartDate, batchEntity.BatchEndDate, batchEntity.BatchType));
 
-                            if (site.StatusDesc != null && site.StatusDesc.Count > 0)
+                        foreach (BatchSiteEntity site in batchEntity.DicBatchUpdateSite.Values)
+                        {
+                            if (!batchEntity.IsRetried || (batchEntity.IsRetried && site.IsRetried))
                             {
-                                sw.WriteLine("Detail:");
-                                foreach (ResultMsg msg in site.StatusDesc)
+                                sw.WriteLine(site.Url + " " + batchEntity.BatchType + " " + site.Status);
+
+                                if (site.StatusDesc != null && site.StatusDesc.Count > 0)
                                 {
-                                    sw.WriteLine(msg.MsgSubject + ":" + msg.MsgContent);
+                                    sw.WriteLine("Detail:");
+                                    foreach (ResultMsg msg in site.StatusDesc)
+                                    {
+                                        sw.WriteLine(msg.MsgSubject + ":" + msg.MsgContent);
+                                    }
                                 }
                             }
                         }
+
+
+
+                        sw.WriteLine("-End-");
                     }
 
-
-
-                    sw.WriteLine("-End-");
+                    sw.WriteLine("");
+                    sw.Flush();
+                    sw.Close();
                 }
-
-                sw.WriteLine("");
-                sw.Flush();
-                sw.Close();
 
             }
             catch (Exception ex)
@@ -318,13 +320,15 @@ namespace EAT.Business.Batch
             Logger.InfoFormat("Begin to save log to file");
             try
             {
-                StreamWriter sw = File.AppendText(GetWorkingFilePath());
+                using (StreamWriter sw = File.AppendText(GetWorkingFilePath()))
+                {
 
-                sw.WriteLine(loginfo);
+                    sw.WriteLine(loginfo);
 
-                sw.WriteLine("");
-                sw.Flush();
-                sw.Close();
+                    sw.WriteLine("");
+                    sw.Flush();
+                    sw.Close();
+                }
             }
             catch (Exception ex)
             {
@@ -377,7 +381,7 @@ namespace EAT.Business.Batch
         {
             Logger.InfoFormat("Begin to stop batch:{0}", batchNo);
             var batch = GetBatch(batchNo);
-            batch.End();
+            batch?.End();
             Logger.Info("EndBatch completed");
         }
 

@@ -26,11 +26,14 @@ namespace EAT.Business.Service
 
         public override IWebSimulator GetWebSimulator()
         {
-            if (_webSimulator == null)
+            lock (this)
             {
-                _webSimulator = new SeleniumWebSimulator(GetAdmin());
+                if (_webSimulator == null)
+                {
+                    _webSimulator = new SeleniumWebSimulator(GetAdmin());
+                }
+                return _webSimulator;
             }
-            return _webSimulator;
         }
 
         protected override ICredentials CreateCredentials(string userAccount, SecureString password)

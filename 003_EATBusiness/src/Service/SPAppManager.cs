@@ -15,13 +15,21 @@ namespace EAT.Business.Service
         {
 
             EnsureSideLoadingFeature(context);
-            using (FileStream fs = System.IO.File.OpenRead(appFullPath))
+            try
             {
-                AppInstance appInstance = context.Web.LoadAndInstallApp(fs);
-                context.Load(appInstance);
-                context.ExecuteQuery();
+                using (FileStream fs = System.IO.File.OpenRead(appFullPath))
+                {
+                    AppInstance appInstance = context.Web.LoadAndInstallApp(fs);
+                    context.Load(appInstance);
+                    context.ExecuteQuery();
+                    RemoveSideLoadingFeature(context);
+                    return appInstance;
+                }
+            }
+            catch
+            {
                 RemoveSideLoadingFeature(context);
-                return appInstance;
+                throw;
             }
         }
 
@@ -45,25 +53,33 @@ namespace EAT.Business.Service
         {
             EnsureSideLoadingFeature(context);
 
-            ClientObjectList<AppInstance> appInstanceCollection = AppCatalog.GetAppInstances(context, context.Web);
-
-            context.Load(appInstanceCollection);
-            context.ExecuteQuery();
-            foreach (AppInstance installedApp in appInstanceCollection)
+            try
             {
-                if (EATConstants.AppNames.Contains(installedApp.Title))
+                ClientObjectList<AppInstance> appInstanceCollection = AppCatalog.GetAppInstances(context, context.Web);
+
+                context.Load(appInstanceCollection);
+                context.ExecuteQuery();
+                foreach (AppInstance installedApp in appInstanceCollection)
                 {
-                    using (FileStream fs = System.IO.File.OpenRead(appFilePath))
+                    if (EATConstants.AppNames.Contains(installedApp.Title))
                     {
-                        installedApp.Upgrade(fs);
-                        context.ExecuteQuery();
-                        RemoveSideLoadingFeature(context);
-                        return installedApp;
+                        using (FileStream fs = System.IO.File.OpenRead(appFilePath))
+                        {
+                            installedApp.Upgrade(fs);
+                            context.ExecuteQuery();
+                            RemoveSideLoadingFeature(context);
+                            return installedApp;
+                        }
                     }
                 }
+                RemoveSideLoadingFeature(context);
+                return null;
             }
-            RemoveSideLoadingFeature(context);
-            return null;
+            catch
+            {
+                RemoveSideLoadingFeature(context);
+                throw;
+            }
         }
 
         private static List<Guid> sideLoadingSites = new List<Guid>();

@@ -467,8 +467,9 @@ namespace EAT.Business.Service
                     Logger.Info("Not find app data in the AppCatalog");
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Logger.ErrorFormat(EATConstants.LogContentTemplate, driver.Url, "GetVersionNumberFromTBody", ex);
                 return GetVersionNumberFromTBody(driver, attempts - 1);
             }
             return "";

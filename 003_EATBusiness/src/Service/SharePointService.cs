@@ -386,7 +386,7 @@ namespace EAT.Business.Service
             LoadAppConfigs(GetSiteEntity(url));
         }
 
-        private void LoadAppConfigs(SiteEntity site)
+        private void LoadAppConfigs(SiteEntity site, bool rethrow = false)
         {
             try
             {
@@ -410,6 +410,7 @@ namespace EAT.Business.Service
             catch (Exception ex)
             {
                 Logger.ErrorFormat(EATConstants.LogContentTemplate, site.Url, "LoadAppConfigs", ex);
+                if (rethrow) throw;
             }
         }
 
@@ -538,7 +539,7 @@ namespace EAT.Business.Service
         {
             if (!site.IsWAAConfigLoaded)
             {
-                LoadAppConfigs(site);
+                LoadAppConfigs(site, true);
             }
             return (items(site) ?? new List<T>()).Where(i => i.Group != EATConstants.ConfigGroup_SharePoint).Cast<WTBaseConfigEntity>().ToList();
         }
@@ -587,7 +588,10 @@ namespace EAT.Business.Service
 
         public UserCustomAction GetUCAWithScriptBlock(SiteEntity site)
         {
-            return FindCustomAction(CreateContext(site.Url), GetSiteConfigValue(site, WTCustomActionId));
+            using (ClientContext context = CreateContext(site.Url))
+            {
+                return FindCustomAction(context, GetSiteConfigValue(site, WTCustomActionId));
+            }
         }
 
         public String GetScriptBlock(SiteEntity site, Object wtCustomActionId)
@@ -704,7 +708,7 @@ namespace EAT.Business.Service
         public WAAConfig BuildWAAConfig(string url)
         {
             SiteEntity site = GetSiteEntity(url);
-            LoadAppConfigs(site);
+            LoadAppConfigs(site, true);
             return new WAAConfig
             {
                 Url = url,

@@ -6,6 +6,7 @@ using log4net;
 using System;
 using System.Collections.Generic;
 using System.Net.Mail;
+using System.Runtime.CompilerServices;
 using System.Timers;
 
 namespace EAT.Business.Service
@@ -31,11 +32,14 @@ namespace EAT.Business.Service
 
         public ISync GetSync(AdminUserEntity spAdmin)
         {
-            if (!SyncDic.ContainsKey(spAdmin.UserAccount))
+            lock (SyncDic)
             {
-                SyncDic.Add(spAdmin.UserAccount, new Sync(spAdmin));
+                if (!SyncDic.ContainsKey(spAdmin.UserAccount))
+                {
+                    SyncDic.Add(spAdmin.UserAccount, new Sync(spAdmin));
+                }
+                return SyncDic[spAdmin.UserAccount];
             }
-            return SyncDic[spAdmin.UserAccount];
         }
     }
 
@@ -56,6 +60,7 @@ namespace EAT.Business.Service
         /// Start sync action after the given number of hours, or immediately when it is zero.
         /// </summary>
         /// <param name="intervalHours">delay in hours, default value is 0</param>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Start(int intervalHours = 0)
         {
             Logger.InfoFormat("Sync: Start sync action after {0} hours", intervalHours);
@@ -86,6 +91,7 @@ namespace EAT.Business.Service
         /// </summary>
         /// <param name="source"></param>
         /// <param name="e"></param>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void OnTimedEvent(Object source, ElapsedEventArgs e)
         {
             if (!Execute(false))
@@ -172,14 +178,16 @@ namespace EAT.Business.Service
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Stop()
         {
             if (timer != null) timer.Stop();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public List<ResultMsg> GetDetails()
         {
-            return this.details;
+            return new List<ResultMsg>(this.details);
         }
     }
 }

@@ -54,6 +54,7 @@ namespace EAT.Business.Simulator
             else
             {
                 Logger.InfoFormat("Not find Version Id Field for site {0} ", siteEntity.Url);
+                siteEntity.Status = string.Empty;
                 return false;
             }
 

@@ -111,7 +111,7 @@ namespace EAT.Business.Simulator
             while (((DateTime.Now - timeStart).TotalMilliseconds < timeOut)
                 && !find)
             {
-                if (this.PollForElementState(finder))
+                if (this.PollForElementState(finder, timeOut - (long)(DateTime.Now - timeStart).TotalMilliseconds))
                 {
                     elementClass = this.WebDriver.FindElement(finder).GetAttribute("class");
 

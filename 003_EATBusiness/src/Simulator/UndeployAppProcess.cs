@@ -143,7 +143,7 @@ namespace EAT.Business.Simulator
                 return true;
             }
 
-            Logger.InfoFormat("Not find Disabled Field for site, Undeploy process is completed, but not sure it success or not.", url);
+            Logger.InfoFormat("Not find Disabled Field for site {0}, Undeploy process is completed, but not sure it success or not.", url);
 
             this.UpdateSiteStatus(JsonUtil.buildWarnInfo("Check Undeploy Result Timeout", "Please refresh the site collection to get the APP status."));
             BatchSite.SiteEntity.IsWAAInstalled = false;
