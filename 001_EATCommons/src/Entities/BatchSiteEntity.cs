@@ -138,17 +138,20 @@ namespace EAT.Commons.Entities
         /// </summary>
         public object ToVO()
         {
-            return new
+            lock (this)
             {
-                Url = this.Url,
-                BatchNo = this.BatchNo,
-                BatchType = this.BatchType,
-                Status = this.Status,
-                CurrentStep = this.CurrentStep,
-                StatusDesc = this.StatusDesc.ToList(),
-                IsRetried = this.IsRetried,
-                WAAVersion = this.SiteEntity.WAAVersion
-            };
+                return new
+                {
+                    Url = this.Url,
+                    BatchNo = this.BatchNo,
+                    BatchType = this.BatchType,
+                    Status = this.Status,
+                    CurrentStep = this.CurrentStep,
+                    StatusDesc = this.StatusDesc.ToList(),
+                    IsRetried = this.IsRetried,
+                    WAAVersion = this.SiteEntity.WAAVersion
+                };
+            }
         }
     }
 }

@@ -106,7 +106,7 @@ namespace EAT.Commons.Entities
             if (route == EATConstants.RouteServer)
             {
                 int index = adminUrl.LastIndexOf(":");
-                adminUrl = adminUrl.Remove(index);
+                if (index > adminUrl.IndexOf("//")) adminUrl = adminUrl.Remove(index);
             }
             else
             {

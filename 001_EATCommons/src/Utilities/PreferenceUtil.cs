@@ -42,7 +42,10 @@ namespace EAT.Commons.Utilities
         public string Get(string userAccount)
         {
             string value;
-            return _preferences.TryGetValue(userAccount, out value) ? value : null;
+            lock (locker)
+            {
+                return _preferences.TryGetValue(userAccount, out value) ? value : null;
+            }
         }
 
         /// <summary>
