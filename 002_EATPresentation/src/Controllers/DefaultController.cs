@@ -1441,6 +1441,7 @@ namespace EAT.Presentation.Controllers
             {
                 System.Net.WebRequest req = System.Net.WebRequest.Create(appCatalogAddress);
                 System.Net.WebResponse resp = req.GetResponse();
+                resp.Close();
             }
             catch (Exception ex)
             {
