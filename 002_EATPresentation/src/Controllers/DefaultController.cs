@@ -543,6 +543,10 @@ namespace EAT.Presentation.Controllers
                 return Json(JsonUtil.buildTimeoutError(), JsonRequestBehavior.AllowGet);
             }
             BaseBatchEntity bgEntity = BatchMgr.GetBatch(batchNo);
+            if (bgEntity == null)
+            {
+                return Json(JsonUtil.buildWarnInfo("Trigger batch failed.", "No batch to process."), JsonRequestBehavior.AllowGet);
+            }
             Logger.InfoFormat("Run batch job which number is {0} and type is {1}", batchNo, bgEntity.BatchType);
             BatchMgr.QueueBatch(bgEntity);
             Logger.InfoFormat("TriggerBatch completed.");
@@ -869,12 +873,15 @@ namespace EAT.Presentation.Controllers
             if (!String.IsNullOrEmpty(batchNo))
             {
                 BaseBatchEntity bgEntity = BatchMgr.GetBatch(batchNo);
-                foreach (string siteUrl in bgEntity.DicBatchUpdateSite.Keys)
+                if (bgEntity != null)
                 {
-                    if (siteUrl == url)
+                    foreach (string siteUrl in bgEntity.DicBatchUpdateSite.Keys)
                     {
-                        BatchSiteEntity processItem = bgEntity.DicBatchUpdateSite[siteUrl];
-                        processItem.UpdateStatus(EATConstants.Step_Config_ValidCustomAction, validateActionResult);
+                        if (siteUrl == url)
+                        {
+                            BatchSiteEntity processItem = bgEntity.DicBatchUpdateSite[siteUrl];
+                            processItem.UpdateStatus(EATConstants.Step_Config_ValidCustomAction, validateActionResult);
+                        }
                     }
                 }
             }
