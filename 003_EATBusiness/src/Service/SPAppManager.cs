@@ -22,14 +22,12 @@ namespace EAT.Business.Service
                     AppInstance appInstance = context.Web.LoadAndInstallApp(fs);
                     context.Load(appInstance);
                     context.ExecuteQuery();
-                    RemoveSideLoadingFeature(context);
                     return appInstance;
                 }
             }
-            catch
+            finally
             {
                 RemoveSideLoadingFeature(context);
-                throw;
             }
         }
 
@@ -67,18 +65,15 @@ namespace EAT.Business.Service
                         {
                             installedApp.Upgrade(fs);
                             context.ExecuteQuery();
-                            RemoveSideLoadingFeature(context);
                             return installedApp;
                         }
                     }
                 }
-                RemoveSideLoadingFeature(context);
                 return null;
             }
-            catch
+            finally
             {
                 RemoveSideLoadingFeature(context);
-                throw;
             }
         }
 
