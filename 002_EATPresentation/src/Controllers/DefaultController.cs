@@ -60,7 +60,7 @@ namespace EAT.Presentation.Controllers
         public ActionResult Index()
         {
             string route = ConfigurationManager.AppSettings["Route"];
-            route = route == null ? "Both" : route.ToString();
+            route = route == null ? "Both" : route;
             //Transfer the value to browser.
             TempData["route"] = string.IsNullOrEmpty(route.Trim()) ? "Both" : route;
             return View("Index");
@@ -307,10 +307,8 @@ namespace EAT.Presentation.Controllers
             Logger.InfoFormat("Load the APP information for the site collections according to pagination data.");
             if (pagination.Data != null && pagination.Data.Count > 0)
             {
-                ICollection Data = pagination.Data;
-
                 List<string> urlList = new List<string>();
-                foreach (var item in Data)
+                foreach (var item in pagination.Data)
                 {
                     IDictionary<string, object> result = item.GetType().GetProperties().ToDictionary(p => p.Name, p => p.GetValue(item, null));
                     if (result["IsWAAInstalled"].Equals(true) && result["IsWAAConfigLoaded"].Equals(false))
@@ -332,13 +330,13 @@ namespace EAT.Presentation.Controllers
             Logger.InfoFormat("Load the APP information for the site collections according to URL list.");
             if (urlList != null && urlList.Count > 0)
             {
-                ISharePointService SPService2 = SPService.Copy();
-                List<string> appInstalledList = SPService2.GetAppInstalledSites(urlList);
+                ISharePointService serviceCopy = SPService.Copy();
+                List<string> appInstalledList = serviceCopy.GetAppInstalledSites(urlList);
 
-                EAT.Commons.Entities.BaseBatchEntity loadVersionBatch = BatchMgr.CreateLoadVersionBatch(appInstalledList, true);
+                BaseBatchEntity loadVersionBatch = BatchMgr.CreateLoadVersionBatch(appInstalledList, true);
                 BatchMgr.QueueBatch(loadVersionBatch);
 
-                EAT.Commons.Entities.BaseBatchEntity loadAppBatch = BatchMgr.CreateLoadAppBatch(appInstalledList);
+                BaseBatchEntity loadAppBatch = BatchMgr.CreateLoadAppBatch(appInstalledList);
                 BatchMgr.QueueBatch(loadAppBatch);
             }
 
@@ -608,10 +606,10 @@ namespace EAT.Presentation.Controllers
             {
                 return Json(JsonUtil.buildTimeoutError(), JsonRequestBehavior.AllowGet);
             }
-            List<Object> ObjectList = BatchMgr.GetBatchVOs();
-            if (ObjectList != null)
+            List<Object> batchVOs = BatchMgr.GetBatchVOs();
+            if (batchVOs != null)
             {
-                return Json(ObjectList, JsonRequestBehavior.AllowGet);
+                return Json(batchVOs, JsonRequestBehavior.AllowGet);
             }
             return Json(JsonUtil.buildFailedError("Load Batchs Error", "Failed to load any batch."), JsonRequestBehavior.AllowGet);
         }
@@ -1038,9 +1036,6 @@ namespace EAT.Presentation.Controllers
             XmlSerializer xml = new XmlSerializer(typeof(WAAConfig));
             WAAConfig config = SPService.BuildWAAConfig(url);
 
-            MemoryStream ms = new MemoryStream();
-            XmlTextWriter xmlWriter = new XmlTextWriter(ms, new UTF8Encoding(true, true));
-
             byte[] byteArray;
             using (MemoryStream memoryStream = new MemoryStream())
             {
@@ -1050,9 +1045,6 @@ namespace EAT.Presentation.Controllers
                     byteArray = memoryStream.ToArray();
                 }
             }
-
-            ms.Flush();
-            ms.Close();
 
             HttpResponse response = System.Web.HttpContext.Current.Response;
             response.ClearContent();
@@ -1181,9 +1173,9 @@ namespace EAT.Presentation.Controllers
             //Open the zip file and get the app manifest to know the app name and app version number.
             try
             {
-                using (ZipArchive fileCaches = ZipFile.Open(serverSitePath, ZipArchiveMode.Update))
+                using (ZipArchive appPackage = ZipFile.Open(serverSitePath, ZipArchiveMode.Update))
                 {
-                    ZipArchiveEntry zipEntry = fileCaches.GetEntry("AppManifest.xml");
+                    ZipArchiveEntry zipEntry = appPackage.GetEntry("AppManifest.xml");
                     Stream ws = zipEntry.Open();
                     XmlReader xmlReader = XmlReader.Create(ws);
                     while (xmlReader.Read())
