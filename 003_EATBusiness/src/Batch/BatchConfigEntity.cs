@@ -71,7 +71,7 @@ namespace EAT.Business.Batch
                 {
                     if (configEntity.WTConfigValue != null)
                     {
-                        trackEnabled = (configEntity.WTConfigValue.ToString() == "1");
+                        trackEnabled = (configEntity.WTConfigValue == "1");
                     }
                 }
             }
@@ -171,12 +171,12 @@ namespace EAT.Business.Batch
 
                                     if (msg == null)
                                     {
-                                        msg = SPService.UninstallCysarexCustomAction(siteEntity); ;
+                                        msg = SPService.UninstallCysarexCustomAction(siteEntity);
                                         site.UpdateStatus(msg);
 
                                         if (msg == null)
                                         {
-                                            msg = SPService.UninstallCysarexAssetsList(siteEntity); ;
+                                            msg = SPService.UninstallCysarexAssetsList(siteEntity);
                                             site.UpdateStatus(msg);
 
                                             if (msg == null)
@@ -240,7 +240,6 @@ namespace EAT.Business.Batch
 
         public override void Execute()
         {
-            var trackEnabled = TrackEnabled;
             Dictionary<String,BatchSiteEntity>.KeyCollection keyColl = this.DicBatchUpdateSite.Keys;
 
             ParallelOptions parallelOptions = new ParallelOptions();

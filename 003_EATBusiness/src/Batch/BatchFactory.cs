@@ -8,11 +8,11 @@ namespace EAT.Business.Batch
 {
     public abstract class BatchFactory
     {
-        private AdminUserEntity _ad;
+        private AdminUserEntity _userInformation;
         public AdminUserEntity UserInformation
         {
-            get { return _ad; }
-            set { _ad = value; }
+            get { return _userInformation; }
+            set { _userInformation = value; }
         }
 
         /// <summary>

@@ -73,14 +73,14 @@ namespace EAT.Business.Batch
 
         public BaseBatchEntity CreateConfigBatch(List<string> urls)
         {
-            Logger.InfoFormat("Create Undeploy App Batch with {0}", urls == null ? "" : string.Join("; ", urls.ToArray()));
+            Logger.InfoFormat("Create Config Batch with {0}", urls == null ? "" : string.Join("; ", urls.ToArray()));
             BatchFactory bf = new BatchConfigFactory(CurrentUser);
             return bf.CreateBatch(urls);
         }
 
         public BaseBatchEntity CreateLoadAppBatch(List<string> urls)
         {
-            Logger.InfoFormat("Create Undeploy App Batch with {0}", urls == null ? "" : string.Join("; ", urls.ToArray()));
+            Logger.InfoFormat("Create Load App Batch with {0}", urls == null ? "" : string.Join("; ", urls.ToArray()));
             BatchFactory bf = new BatchLoadAppFactory(CurrentUser);
             return bf.CreateBatch(urls);
         }
@@ -110,14 +110,14 @@ namespace EAT.Business.Batch
                 }
             }
 
-            var str = tenantCollections.GetAdminUser(this.CurrentUser.UserAccount).ValidateBatchList();
-            if (string.IsNullOrEmpty(str))
+            var batchListMsg = tenantCollections.GetAdminUser(this.CurrentUser.UserAccount).ValidateBatchList();
+            if (string.IsNullOrEmpty(batchListMsg))
             {
                 return true;
             }            
             else
             {
-                msg = JsonUtil.buildFailedInfo("Validate Sites Status", str);
+                msg = JsonUtil.buildFailedInfo("Validate Sites Status", batchListMsg);
                 return false;
             }           
         }
@@ -394,8 +394,8 @@ namespace EAT.Business.Batch
             Logger.InfoFormat("Begin to send mail for batch:{0}", batchEntity.BatchNo);
             if (this.CurrentUser.UserPreference.IsReceive && !string.IsNullOrEmpty(this.CurrentUser.UserPreference.MailAddress))
             {
-                List<string> strs = GetMailContentFromBatch(batchEntity);
-                batchEntity.StateDesc = MailHandler.SendEmail(this.CurrentUser.UserPreference.MailAddress, "SharePoint Batch " + batchEntity.BatchType + " " + batchEntity.BatchState + " - " + batchEntity.BatchNo, strs == null ? "" : string.Join("<br>", strs.ToArray()));
+                List<string> mailContent = GetMailContentFromBatch(batchEntity);
+                batchEntity.StateDesc = MailHandler.SendEmail(this.CurrentUser.UserPreference.MailAddress, "SharePoint Batch " + batchEntity.BatchType + " " + batchEntity.BatchState + " - " + batchEntity.BatchNo, mailContent == null ? "" : string.Join("<br>", mailContent.ToArray()));
             }
             Logger.Info("SendMail completed");
         }

@@ -96,7 +96,7 @@ namespace EAT.Business.Service
             }
             else
             {
-                Feature feature = ctx.Site.Features.Add(SideLoadingFeatureId, true, FeatureDefinitionScope.None);
+                ctx.Site.Features.Add(SideLoadingFeatureId, true, FeatureDefinitionScope.None);
                 ctx.ExecuteQuery();
             }
         }

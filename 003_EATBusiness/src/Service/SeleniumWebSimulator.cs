@@ -453,10 +453,10 @@ namespace EAT.Business.Service
                     foreach (var tr in trs)
                     {
                         List<IWebElement> tds = tr.FindElements(By.XPath("./td")).ToList();
-                        string drc = tds[2].Text;
+                        string appTitle = tds[2].Text;
                         string version = tds[5].Text;
                         string appfilename = tds[3].FindElement(By.XPath(".//a")).Text;
-                        if (EATConstants.AppNames.Contains(drc) && EATConstants.AppFileNames.Count(p => appfilename == p.Replace(".app", "")) > 0)
+                        if (EATConstants.AppNames.Contains(appTitle) && EATConstants.AppFileNames.Count(p => appfilename == p.Replace(".app", "")) > 0)
                         {
                             return version;
                         }
