@@ -871,16 +871,10 @@ namespace EAT.Presentation.Controllers
             if (!String.IsNullOrEmpty(batchNo))
             {
                 BaseBatchEntity bgEntity = BatchMgr.GetBatch(batchNo);
-                if (bgEntity != null)
+                BatchSiteEntity processItem = bgEntity == null ? null : bgEntity.GetSite(url);
+                if (processItem != null)
                 {
-                    foreach (string siteUrl in bgEntity.DicBatchUpdateSite.Keys)
-                    {
-                        if (siteUrl == url)
-                        {
-                            BatchSiteEntity processItem = bgEntity.DicBatchUpdateSite[siteUrl];
-                            processItem.UpdateStatus(EATConstants.Step_Config_ValidCustomAction, validateActionResult);
-                        }
-                    }
+                    processItem.UpdateStatus(EATConstants.Step_Config_ValidCustomAction, validateActionResult);
                 }
             }
             if (validateActionResult == null)

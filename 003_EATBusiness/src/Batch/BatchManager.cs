@@ -302,8 +302,6 @@ namespace EAT.Business.Batch
                     }
 
                     sw.WriteLine("");
-                    sw.Flush();
-                    sw.Close();
                 }
 
             }
@@ -326,8 +324,6 @@ namespace EAT.Business.Batch
                     sw.WriteLine(loginfo);
 
                     sw.WriteLine("");
-                    sw.Flush();
-                    sw.Close();
                 }
             }
             catch (Exception ex)
